@@ -4,7 +4,6 @@ using ApiMsg;
 using AppMsg;
 using GALLANIX.WebServer.Handlers;
 using GALLANIX.WebServer.Services;
-using DM2ContentIndexingMsg;
 using DM2WebLib.Security;
 using DM2WebLib.Security.utils;
 using Microsoft.AspNetCore.Http;
