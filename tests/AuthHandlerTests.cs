@@ -105,6 +105,7 @@ namespace Security.Tests
         [Theory]
         [InlineData("admins", "admins@example.com")]
         [InlineData("nogroup", null)]
+        [InlineData("*", null)]
         public void SearchForGroupFindsTheGroupByName(string groupName, string expectedEmail)
         {
             Assert.Equal(expectedEmail, _handler.SearchForGroup(Search(), groupName)?.groupList[0].email);
