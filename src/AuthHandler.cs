@@ -532,7 +532,7 @@ namespace GALLANIX.WebHandler.Auth
                         uInfo.groups.Add(grp);
                     }
 
-                    uInfo.fullname = security.SearchUserName;
+                    uInfo.fullname = displayName;
                     uInfo.uGUID = adUserGUID;
                     uInfo.email = email;
                     uInfo.userDomain = item.Domain;
@@ -547,7 +547,7 @@ namespace GALLANIX.WebHandler.Auth
                     return false;
                 }
             }
-            return true;
+            return !string.IsNullOrEmpty(adUserGUID);
         }
 
         private Authenticator GetAuthenticator(string serviceUser, string servicePassword, string domain, string server, bool useSSL, int serviceType)
@@ -568,6 +568,7 @@ namespace GALLANIX.WebHandler.Auth
                 Logger.Write(Severity.Error, "Failed to authenticate to AD for service user " + ex.Message + "\n " + ex.StackTrace, "GetAuthenticator");
             }
 
+            result.Dispose();
             return null;
         }
     }

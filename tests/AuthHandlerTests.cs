@@ -68,6 +68,7 @@ namespace Security.Tests
             LDAPUserInfo info = _handler.GetLDAPUserInfo("bob", "example.com").info;
             Assert.Equal("bob@example.com", info.email);
             Assert.Equal(new[] { "staff" }, info.groups.Select(group => group.groupname));
+            Assert.Null(_handler.GetLDAPUserInfo("nobody", "example.com").info);
         }
 
         [Theory]
@@ -115,6 +116,7 @@ namespace Security.Tests
         public void SearchUserReturnsTheUsersInfo()
         {
             AssertAlice(_handler.SearchUser("alice", Search()).info);
+            Assert.Null(_handler.SearchUser("nobody", Search()));
         }
 
         [Fact]
