@@ -59,8 +59,7 @@ namespace GALLANIX.WebHandler.Auth
 
             try
             {
-                string username = userName;
-                List<UserDomainItem> userDomainList = GetDomainInfo(username, domain);
+                List<UserDomainItem> userDomainList = GetDomainInfo(userName, domain);
 
                 foreach (UserDomainItem userDomain in userDomainList)
                 {
@@ -403,8 +402,6 @@ namespace GALLANIX.WebHandler.Auth
             Authenticator auth = null;
             using (auth = new Authenticator())
             {
-                string ldapUserName = userDomain.Domain + "\\" + userDomain.User;
-
                 auth.ADServerName = userDomain.ADServer;
                 auth.AttributeMap = userDomain.AttributeMap;
                 PopulateBaseDn(userDomain.ServiceType, userDomain.Domain, ref auth);
@@ -483,8 +480,6 @@ namespace GALLANIX.WebHandler.Auth
             Authenticator auth = null;
             using (auth = new Authenticator())
             {
-                string ldapUserName = userDomain.Domain + "\\" + userDomain.User;
-
                 auth.ADServerName = userDomain.ADServer;
                 auth.AttributeMap = userDomain.AttributeMap;
                 PopulateBaseDn(userDomain.ServiceType, userDomain.Domain, ref auth);
@@ -508,12 +503,10 @@ namespace GALLANIX.WebHandler.Auth
 
         bool GetUserInfo(Authenticator security, UserDomainItem item, int serviceType, LDAPUserInfo uInfo)
         {
-            string upn = string.Empty;
-            string displayName = security.UserDisplayName;
             string searchUserName = item.Domain + "\\" + item.User;
             security.SearchUserName = searchUserName;
             string adUserGUID = security.ADUserGUID;
-            displayName = security.UserDisplayName;
+            string displayName = security.UserDisplayName;
             string email = security.SMTPAddress;
 
             if (!string.IsNullOrEmpty(adUserGUID))
