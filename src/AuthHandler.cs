@@ -326,12 +326,12 @@ namespace GALLANIX.WebHandler.Auth
                 if (auth == null)
                     return result;
 
-                var spnList = auth.GetAllServers(searchInfo.dn, searchInfo.filter, searchInfo.propsToFetch);
+                var serverList = auth.GetAllServers(searchInfo.dn, searchInfo.filter, searchInfo.propsToFetch);
 
                 result.servers = new List<LDAPServerInfo>();
-                foreach (var li in spnList)
+                foreach (var li in serverList)
                 {
-                    LDAPServerInfo lsi = new LDAPServerInfo()
+                    LDAPServerInfo lServer = new LDAPServerInfo()
                     {
                         cn = li.Name,
                         hostName = li.HostName,
@@ -340,9 +340,9 @@ namespace GALLANIX.WebHandler.Auth
                     };
                     foreach (string key in li.Props.Keys)
                     {
-                        lsi.customProps.Add(new LDAPProp() { name = key, value = li.Props[key] });
+                        lServer.customProps.Add(new LDAPProp() { name = key, value = li.Props[key] });
                     }
-                    result.servers.Add(lsi);
+                    result.servers.Add(lServer);
                 }
             }
 
@@ -364,7 +364,7 @@ namespace GALLANIX.WebHandler.Auth
                 result.userList = new List<LDAPUserInfo>();
                 foreach (var li in userList)
                 {
-                    LDAPUserInfo lsi = new LDAPUserInfo()
+                    LDAPUserInfo lUser = new LDAPUserInfo()
                     {
                         customProps = new List<LDAPProp>(),
                         alias = li.UserName,
@@ -372,9 +372,9 @@ namespace GALLANIX.WebHandler.Auth
                     };
                     foreach (string key in li.Props.Keys)
                     {
-                        lsi.customProps.Add(new LDAPProp() { name = key, value = li.Props[key] });
+                        lUser.customProps.Add(new LDAPProp() { name = key, value = li.Props[key] });
                     }
-                    result.userList.Add(lsi);
+                    result.userList.Add(lUser);
                 }
             }
 
@@ -501,7 +501,7 @@ namespace GALLANIX.WebHandler.Auth
             return false;
         }
 
-        bool GetUserInfo(Authenticator security, UserDomainItem item, int serviceType, LDAPUserInfo uInfo)
+        bool GetUserInfo(Authenticator security, UserDomainItem item, int providerId, LDAPUserInfo uInfo)
         {
             string searchUserName = item.Domain + "\\" + item.User;
             security.SearchUserName = searchUserName;
